@@ -155,10 +155,8 @@ namespace DeviceSpace
                     smi = apps["min"].Split(new char[] { ',' });
                 }
             }
-            if (apps.ContainsKey("comn"))
+            if (apps.ContainsKey("comn") && int.Parse(apps["comn"]) > 0)
             {
-                // Unlike ChkDevice, comn is taken here without a positive check, so zero or
-                // negative values produce COM0 or COM-1.
                 comn = int.Parse(apps["comn"]);
             }
             else

@@ -121,6 +121,7 @@ namespace DeviceSpace.Tests
         [InlineData("sers=2", "COM7 COM6 COM5", true, null)]
         [InlineData("min=3;sers=1", "COM3 COM4 COM5", true, "COM3,COM5,COM7")]
         [InlineData(@"seri=HARDWARE\NOPE", "COM7 COM6 COM5", true, "COM5,COM6,COM7")]
+        [InlineData("comn=0", "COM3 COM4 COM5", true, "COM5,COM6,COM7")]
         public void SettingsDecideCheckAndNumbers(string settings, string ports, bool updated, string expected)
         {
             Lay(ports.Split(' '));
