@@ -92,6 +92,7 @@ namespace DeviceSpace
                 //check device number
                 if (devn != nPort)
                 { 
+                    rk[1].Close();
                     return true;
                 }
                 //check current COM is correct
@@ -110,6 +111,7 @@ namespace DeviceSpace
                             if (int.Parse(psn[j].Trim(cprefix)) == (comn - j)) { }
                             else 
                             { 
+                                rk[1].Close();
                                 return true; 
                             }
                         }
@@ -118,6 +120,7 @@ namespace DeviceSpace
                             if (int.Parse(psn[j].Trim(cprefix)) == (comn + j)) { }
                             else
                             {
+                                rk[1].Close();
                                 return true;
                             }
                         }
@@ -130,6 +133,7 @@ namespace DeviceSpace
                         }
                     }
                 }
+                rk[1].Close();
                 return false;
             }
             // A missing serial-map key also counts as needing an update.
@@ -231,7 +235,7 @@ namespace DeviceSpace
             // a one-second pause the whole device.
             Process.Start(devcon, "restart =ports");
             System.Threading.Thread.Sleep(1000);
-            Process.Start(devcon, "restart USB\\VID_2F7C*");
+            Process.Start(devcon, "restart USB\\VID_" + smi_def + "*");
             return true;
         }
         ~Device()
@@ -268,6 +272,8 @@ namespace DeviceSpace
                     string s = String.Format("{0} Exception caught.", e);
                     appendtxt(s);
                     Console.WriteLine(s);
+                    rk[4]?.Close();
+                    rk[3]?.Close();
                 }
             }
             rk[2].Close();

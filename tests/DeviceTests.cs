@@ -116,6 +116,14 @@ namespace DeviceSpace.Tests
             Assert.Contains("devcon restart =ports", output);
         }
 
+        [Fact]
+        public void UpdateRestartsTheSetVendor()
+        {
+            Lay("COM3", "COM4", "COM5");
+            Assert.Equal(0, Run("vid=1234"));
+            Assert.Contains("VID_1234*", output);
+        }
+
         [Theory]
         [InlineData("dir=true;comn=3", "COM3 COM4 COM5", false, "COM3,COM4,COM5")]
         [InlineData("sers=2", "COM7 COM6 COM5", true, null)]
