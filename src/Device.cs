@@ -145,8 +145,8 @@ namespace DeviceSpace
             string s = string.Empty;
             string[] smi = null;
             string[] scom = null;
-            string smi_def = "2F7C";
-            string vid_def = "6004";
+            string vid_def = "2F7C";
+            string pid_def = "6004";
             rk[1] = rk[0].OpenSubKey(apps["usb"]);
 
             if (apps.ContainsKey("min"))
@@ -189,15 +189,14 @@ namespace DeviceSpace
                 }
             }
             scom = s.Split(new char[] { ',' });
-            // The "vid" setting lands in smi_def and "pid" in vid_def; both only need to appear
-            // somewhere in the subkey name.
+            // The "vid" and "pid" settings only need to appear somewhere in the subkey name.
             if (apps.ContainsKey("vid"))
             {
-                smi_def = apps["vid"].ToString();
+                vid_def = apps["vid"];
             }
             if (apps.ContainsKey("pid"))
             {
-                vid_def = apps["pid"].ToString();
+                pid_def = apps["pid"];
             }
             j = 0;
             // Ports are assigned in enumeration order of the subkeys, so the registry's order
@@ -209,7 +208,7 @@ namespace DeviceSpace
                 {
                     if (smi != null)
                     {
-                        if (name.Contains(vid_def) && name.Contains(smi_def) && name.Contains("MI_0" + smi[j]))
+                        if (name.Contains(pid_def) && name.Contains(vid_def) && name.Contains("MI_0" + smi[j]))
                         {
                             ps[j] = name;
                             CommImp(j, scom[j]);
@@ -220,7 +219,7 @@ namespace DeviceSpace
                     {
                         // Without "min", interfaces 00 and 01 are skipped and every other MI
                         // interface takes the next COM number.
-                        if (name.Contains(vid_def) && name.Contains(smi_def) && name.Contains("MI") && !name.Contains("_00") && !name.Contains("_01"))
+                        if (name.Contains(pid_def) && name.Contains(vid_def) && name.Contains("MI") && !name.Contains("_00") && !name.Contains("_01"))
                         {
                             ps[j] = name;
                             CommImp(j, scom[j]);
@@ -235,7 +234,7 @@ namespace DeviceSpace
             // a one-second pause the whole device.
             Process.Start(devcon, "restart =ports");
             System.Threading.Thread.Sleep(1000);
-            Process.Start(devcon, "restart USB\\VID_" + smi_def + "*");
+            Process.Start(devcon, "restart USB\\VID_" + vid_def + "*");
             return true;
         }
         ~Device()
