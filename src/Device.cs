@@ -55,7 +55,6 @@ namespace DeviceSpace
         {
             int j = 0;
             char[] cprefix = {'C', 'c', 'o', 'O', 'M', 'm' };
-            string s = string.Empty;
             string p = string.Empty;
             if (apps.ContainsKey("comn") && int.Parse(apps["comn"]) > 0)
             {
@@ -246,8 +245,6 @@ namespace DeviceSpace
         }
         private void CommImp(int i, string sc)
         {
-            string sstr = "FriendlyName,PortName";
-            string[] sraw = sstr.Split(new char[] { ',' });
             // The "usb" setting must end with a separator so the enumerated name appends as a
             // child path.
             rk[2] = rk[0].OpenSubKey(apps["usb"] + ps[i]);
@@ -258,11 +255,11 @@ namespace DeviceSpace
                     // Each instance subkey is opened writable; failures are logged and the next
                     // instance is still tried.
                     rk[3] = rk[2].OpenSubKey(mi, true);
-                    rk[3].SetValue(sraw[0],apps["usdev"] + " (" + sc+")");
+                    rk[3].SetValue("FriendlyName",apps["usdev"] + " (" + sc+")");
                     // PortName lives in the child key named by the "dev" setting, while
                     // FriendlyName is on the instance key itself.
                     rk[4] = rk[3].OpenSubKey(apps["dev"], true);
-                    rk[4].SetValue(sraw[1], sc);
+                    rk[4].SetValue("PortName", sc);
                     rk[4].Close();
                     rk[3].Close();
                 }
