@@ -41,10 +41,10 @@ namespace DeviceSpace
             ps = new Dictionary<int,string>();
             apps = new Dictionary<string, string>();
             rk[0] = Registry.LocalMachine;
-            NameValueCollection txt = ConfigurationManager.AppSettings;
+            NameValueCollection settings = ConfigurationManager.AppSettings;
             foreach (string key in ConfigurationManager.AppSettings)
             {
-                apps[key] = txt[key];
+                apps[key] = settings[key];
             }
         }
         public void appendtxt(string s)
@@ -248,13 +248,13 @@ namespace DeviceSpace
             // The "usb" setting must end with a separator so the enumerated name appends as a
             // child path.
             rk[2] = rk[0].OpenSubKey(apps["usb"] + ps[i]);
-            foreach (string mi in rk[2].GetSubKeyNames())
+            foreach (string instance in rk[2].GetSubKeyNames())
             {
                 try
                 {
                     // Each instance subkey is opened writable; failures are logged and the next
                     // instance is still tried.
-                    rk[3] = rk[2].OpenSubKey(mi, true);
+                    rk[3] = rk[2].OpenSubKey(instance, true);
                     rk[3].SetValue("FriendlyName",apps["usdev"] + " (" + sc+")");
                     // PortName lives in the child key named by the "dev" setting, while
                     // FriendlyName is on the instance key itself.
